@@ -123,6 +123,8 @@ namespace MimeNix
             }
             finally
             {
+                // Lets a failed run's Main return too.
+                input.lines.Add("");
                 Console.SetIn(consoleIn);
                 Console.SetOut(consoleOut);
                 foreach (string file in written())
