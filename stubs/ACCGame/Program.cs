@@ -118,6 +118,11 @@ namespace ACCGame
         static Action writerFor(string pair, MemoryMappedViewAccessor[] pages)
         {
             string[] nameValue = pair.Split(new[] { '=' }, 2);
+            if (nameValue.Length != 2)
+            {
+                return null;
+            }
+
             string name = nameValue[0];
             int index = 0;
             int bracket = name.IndexOf('[');
@@ -128,7 +133,7 @@ namespace ACCGame
             }
 
             Action write = null;
-            for (int page = 0; page < 3 && nameValue.Length == 2; page++)
+            for (int page = 0; page < 3; page++)
             {
                 foreach (string field in layouts[page])
                 {
