@@ -66,7 +66,11 @@ namespace MimeNix
             {
                 try
                 {
-                    var len = staticFile.CreateViewStream().Read(staticBuffer, 0, 688);
+                    int len;
+                    using (var view = staticFile.CreateViewStream())
+                    {
+                        len = view.Read(staticBuffer, 0, 688);
+                    }
                     if ( len == 688)
                     {
                         tmp_staticData = (ACCStaticData)System.Runtime.InteropServices.Marshal.PtrToStructure(System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(staticBuffer, 0), typeof(ACCStaticData));
@@ -76,7 +80,10 @@ namespace MimeNix
 
                     // Only the first 1320 bytes of the 1688-byte mapping are read and marshalled
                     // into ACCGraphicData, so the length check below compares against 1320.
-                    len = graphicsFile.CreateViewStream().Read(graphicsBuffer, 0, 1320);
+                    using (var view = graphicsFile.CreateViewStream())
+                    {
+                        len = view.Read(graphicsBuffer, 0, 1320);
+                    }
                     if ( len == 1320)
                     {
                         tmp_graphicData = (ACCGraphicData)System.Runtime.InteropServices.Marshal.PtrToStructure(System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(graphicsBuffer, 0), typeof(ACCGraphicData));
@@ -85,7 +92,10 @@ namespace MimeNix
                         System.Console.WriteLine("Graphic data read failed !");
                     }
 
-                    len = physicsFile.CreateViewStream().Read(physicsBuffer, 0, 712);
+                    using (var view = physicsFile.CreateViewStream())
+                    {
+                        len = view.Read(physicsBuffer, 0, 712);
+                    }
                     if ( len == 712)
                     {
                         tmp_physicsData = (ACCPhysicsData)System.Runtime.InteropServices.Marshal.PtrToStructure(System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(physicsBuffer, 0), typeof(ACCPhysicsData));

@@ -97,6 +97,9 @@ namespace MimeNix
                     main.Start();
                     waitFor(() => written().Any(file => file.EndsWith(".csv")));
                     Thread.Sleep(500);
+                    // Under Mono each mapped view of a named map shows in /proc/self/maps as a
+                    // mono.anonmap file: the test holds three, and the reader one at a time.
+                    Assert.InRange(File.ReadLines("/proc/self/maps").Count(line => line.Contains("mono.anonmap")), 3, 4);
                     graphicsPage.Write(4, (int)AC_STATUS.AC_OFF);
                     waitFor(() => written().Any(file => file.EndsWith(".csv.gz")) && !written().Any(file => file.EndsWith(".csv")));
 
