@@ -62,6 +62,12 @@ namespace MimeNix
             ACCGraphicData tmp_graphicData = new ACCGraphicData();
             ACCPhysicsData tmp_physicsData = new ACCPhysicsData();
 
+            // The buffers stay pinned while the thread runs, so the addresses taken for marshalling
+            // cannot be moved by the garbage collector.
+            System.Runtime.InteropServices.GCHandle staticHandle = System.Runtime.InteropServices.GCHandle.Alloc(staticBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+            System.Runtime.InteropServices.GCHandle graphicsHandle = System.Runtime.InteropServices.GCHandle.Alloc(graphicsBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+            System.Runtime.InteropServices.GCHandle physicsHandle = System.Runtime.InteropServices.GCHandle.Alloc(physicsBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+
             while (!shouldStopReader)
             {
                 try
@@ -162,6 +168,10 @@ namespace MimeNix
                    
                 }
             }
+
+            staticHandle.Free();
+            graphicsHandle.Free();
+            physicsHandle.Free();
             System.Console.WriteLine("readThread Stopped !");
         }
 
