@@ -254,12 +254,11 @@ namespace MimeNix
                 logOutputStream.Write("\"" + currentLapTimeString + "\",\"" + (graphicData.iCurrentTime / 1000f).ToString() + "\",");
             }
 
-            // iLastTime is converted to seconds like iCurrentTime, but iBestTime is written as the
-            // raw integer. carCoordinates holds one x, y, z triple per car, so for playerCarID 2
-            // the code reads indices 6, 7 and 8. The row ends with turboBoost in the boost column
-            // and clutch.
+            // iLastTime and iBestTime are converted to seconds like iCurrentTime. carCoordinates
+            // holds one x, y, z triple per car, so for playerCarID 2 the code reads indices 6, 7
+            // and 8. The row ends with turboBoost in the boost column and clutch.
             logOutputStream.Write("\"" + (graphicData.iLastTime / 1000f).ToString()
-                + "\",\"" + graphicData.iBestTime.ToString()
+                + "\",\"" + (graphicData.iBestTime / 1000f).ToString()
                 + "\",\"" + graphicData.sessionTimeLeft.ToString()
                 + "\",\"" + graphicData.distanceTraveled.ToString()
                 + "\",\"" + graphicData.isInPit.ToString()

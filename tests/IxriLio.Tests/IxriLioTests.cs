@@ -191,7 +191,7 @@ namespace MimeNix
         }
 
         [Fact]
-        public void currentAndLastLapTimesAreWrittenInSecondsAndBestTimeAsGiven()
+        public void lapTimesAreWrittenInSeconds()
         {
             IxriLioCSVFileWriter writer = writerInMemory();
             ACCGraphicData graphicData = page<ACCGraphicData>(1688);
@@ -203,7 +203,7 @@ namespace MimeNix
             writer.writeLine(page<ACCStaticData>(688), graphicData, physicsData);
 
             string[] row = rowsOf(writer).Single();
-            Assert.Equal(new[] { "83.456", "61.5", "60000" }, new[] { "iCurrentTime", "iLastTime", "iBestTime" }.Select(name => cell(writer, row, name)));
+            Assert.Equal(new[] { "83.456", "61.5", "60" }, new[] { "iCurrentTime", "iLastTime", "iBestTime" }.Select(name => cell(writer, row, name)));
         }
 
         static void writeText(MemoryMappedViewAccessor page, int offset, string text)
