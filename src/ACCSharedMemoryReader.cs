@@ -49,7 +49,8 @@ namespace MimeNix
 
         public void stopReader()
         {
-            // The loop checks this once per pass, so the thread stops after its current iteration.
+            // The loop checks this once per pass, so the thread stops after its current iteration
+            // and then closes a log that is still open.
             this.shouldStopReader = true;
         }
 
@@ -172,6 +173,12 @@ namespace MimeNix
             staticHandle.Free();
             graphicsHandle.Free();
             physicsHandle.Free();
+
+            // A session that is still live when the reader stops is closed and compressed too.
+            if (this.logFileWriter != null)
+            {
+                this.logFileWriter.closeFile();
+            }
             System.Console.WriteLine("readThread Stopped !");
         }
 

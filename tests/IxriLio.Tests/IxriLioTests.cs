@@ -103,14 +103,20 @@ namespace MimeNix
                     graphicsPage.Write(4, (int)AC_STATUS.AC_OFF);
                     waitFor(() => written().Any(file => file.EndsWith(".csv.gz")) && !written().Any(file => file.EndsWith(".csv")));
 
+                    // A second session is still live when the logger is stopped.
+                    writeText(staticPage, 134, "misano");
+                    graphicsPage.Write(4, (int)AC_STATUS.AC_LIVE);
+                    waitFor(() => written().Any(file => file.EndsWith(".csv")));
                     input.lines.Add("");
                     Assert.True(main.Join(5000));
                     waitFor(() => printed().Contains("readThread Stopped !"));
                 }
 
                 Assert.Contains("readThread Started !", printed());
-                string gzipFile = Assert.Single(written());
-                Assert.StartsWith(Path.Combine(dataFolderPath, "ixriLio_zolder_"), gzipFile);
+                string[] files = written().OrderBy(file => file).ToArray();
+                Assert.Equal(new[] { "ixriLio_misano_", "ixriLio_zolder_" }, files.Select(file => Path.GetFileName(file).Substring(0, 15)));
+                Assert.All(files, file => Assert.EndsWith(".csv.gz", file));
+                string gzipFile = files[1];
                 string log;
                 using (StreamReader reader = new StreamReader(new GZipStream(File.OpenRead(gzipFile), CompressionMode.Decompress)))
                 {
